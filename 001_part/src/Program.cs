@@ -55,7 +55,7 @@ internal class Program {
             .Select(file => new FileSpec(Path.GetRelativePath(folder, file).Replace('\\', '/'),
                 new FileInfo(file).Length,
                 ComputeSha256(file)))
-            .OrderBy(file => file.Path)
+            .OrderBy(file => file.Path, StringComparer.Ordinal)
             .ToList();
 
         // The entry point must match a listed file, compared without regard to case; the check
@@ -95,7 +95,7 @@ internal class Program {
             // Manifest paths always use '/', so they are mapped back to the local separator before
             // the file is reopened for upload.
             string path = Path.Combine(folder, file.Path.Replace('/', Path.DirectorySeparatorChar));
-            await using FileStream stream = File.OpenRead(path);
+            using FileStream stream = File.OpenRead(path);
 
             var content = new StreamContent(stream);
 

@@ -173,6 +173,7 @@ public sealed class LauncherForm : Form
             primary.Text = "PLAY DENIED GROUND"; primary.Click -= PlayClick; primary.Click += PlayClick;
             SetStatus("You are on the current release: " + release.Version); return;
         }
+        if (!interactive) { SetStatus("Version " + release.Version + " is ready to install. Choose CHECK FOR UPDATE to install it."); return; }
         var answer = MessageBox.Show(this, "Version " + release.Version + " is ready to install.\n\n" + (release.Notes ?? "No release notes supplied."), "Denied Ground update", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
         if (answer == DialogResult.Yes) await Install(release);
     }
@@ -212,8 +213,7 @@ public sealed class LauncherForm : Form
             foreach (var file in release.Files)
             {
                 var target = SafeInstallPath(file.Path);
-                // Resumed bytes are not reported, so after a resume the bar starts low and may not
-                // reach 100%.
+                // Bytes resumed from a .part file are reported once the server accepts the range.
                 await DownloadFile(release.ReleaseId, file.Path, target, file.Size, file.Sha256, advance => { done += advance; progress.Value = (int)Math.Min(100, done * 100 / Math.Max(1, total)); SetStatus("Downloading " + file.Path + "  " + (done / 1048576) + " MB / " + (total / 1048576) + " MB"); });
             }
             // The installed version is recorded only after every file has passed its check; a
@@ -261,8 +261,9 @@ public sealed class LauncherForm : Form
         // partial data is dropped and the append does not duplicate it.
         if (response.StatusCode == System.Net.HttpStatusCode.OK && existing > 0) { File.Delete(part); existing = 0; }
         response.EnsureSuccessStatusCode();
-        await using (var source = await response.Content.ReadAsStreamAsync())
-        await using (var output = new FileStream(part, FileMode.Append, FileAccess.Write, FileShare.None))
+        if (existing > 0) progressUpdate(existing);
+        using (var source = await response.Content.ReadAsStreamAsync())
+        using (var output = new FileStream(part, FileMode.Append, FileAccess.Write, FileShare.None))
         {
             var buffer = new byte[1024 * 1024]; int read;
             while ((read = await source.ReadAsync(buffer)) > 0) { await output.WriteAsync(buffer.AsMemory(0, read)); progressUpdate(read); }
@@ -276,7 +277,7 @@ public sealed class LauncherForm : Form
 
     private static async Task<string> HashFile(string file)
     {
-        await using var stream = File.OpenRead(file);
+        using var stream = File.OpenRead(file);
         var bytes = await SHA256.HashDataAsync(stream);
         // Lowercase hex, because the comparison with the manifest hash is case-sensitive.
         return Convert.ToHexString(bytes).ToLowerInvariant();

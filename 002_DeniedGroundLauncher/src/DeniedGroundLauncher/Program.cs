@@ -9,7 +9,7 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        // Applies the project's visual styles, DPI and font settings; it must run before any form
+        // Applies the project's visual styles and text rendering settings; it must run before any form
         // is created.
         ApplicationConfiguration.Initialize();
         Application.Run(new LauncherForm());
