@@ -23,7 +23,10 @@ string storePath = Path.Combine(data, "store.json");
 Store store = File.Exists(storePath) ? JsonSerializer.Deserialize<Store>(File.ReadAllText(storePath))! : new Store();
 object gate = new();
 
-var app = WebApplication.CreateBuilder(args).Build();
+var builder = WebApplication.CreateBuilder(args);
+// Build files may be far larger than Kestrel's default 30 MB request body limit.
+builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
+var app = builder.Build();
 
 void Save() => File.WriteAllText(storePath, JsonSerializer.Serialize(store));
 string FilePath(Release release, int index) => Path.Combine(data, "files", release.ReleaseId, index.ToString());
