@@ -4,7 +4,7 @@ using System.Text.Json;
 using DeniedGroundLauncher;
 
 /// <summary>
-/// Drives LauncherForm on a UI thread of its own (the X display comes from xvfb-run), with its
+/// Drives LauncherForm on one UI thread (the X display comes from xvfb-run), with its
 /// state file in a temp folder and its private members reached by reflection.
 /// </summary>
 public static class Ui
@@ -12,6 +12,8 @@ public static class Ui
     private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
     private static Exception? failure;
     private static readonly System.Collections.Concurrent.BlockingCollection<Action> work = new();
+    private static readonly List<System.Windows.Forms.Timer> timers = new();
+    private static Thread? thread;
 
     /// <summary>
     /// Runs body on the one UI thread that all tests share, as the launcher has one: Mono's
@@ -44,8 +46,6 @@ public static class Ui
         Assert.True(done.Wait(TimeSpan.FromMinutes(3)), "The UI thread did not finish.");
         if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
-    private static Thread? thread;
-    private static readonly List<System.Windows.Forms.Timer> timers = new();
 
     /// <summary>Writes state to launcher.json in folder, then opens a launcher that reads it.</summary>
     public static LauncherForm Open(string folder, LauncherState state)
