@@ -28,7 +28,7 @@ public sealed class ReleaseServerFixture : IDisposable
         string dll = typeof(ReleaseServerFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ReleaseServer").Value!;
         server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url} --data \"{Path.Combine(Temp, "server")}\" --account {Admin}:{AdminPassword}:admin --account {Player}:{PlayerPassword}:player")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        server.OutputDataReceived += (_, _) => { }; server.BeginOutputReadLine(); server.BeginErrorReadLine();
+        server.BeginOutputReadLine(); server.BeginErrorReadLine();
         for (int i = 0; ; i++)
         {
             try { http.GetAsync(Url + "/api/launcher/manifest").Result.Dispose(); break; }

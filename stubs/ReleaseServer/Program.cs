@@ -54,10 +54,9 @@ IResult? Deny(HttpRequest request, bool admin)
 
 app.MapPost("/api/publisher/auth", (Credentials body) =>
 {
-    if (body.Username is not null && accounts.TryGetValue(body.Username, out var account) && account.Password == body.Password && account.Role != "admin")
-        return Error(403, "Administrator access is required.");
     Session? session = SignIn(body.Username, body.Password);
-    return session is null ? Error(401, "Invalid email or password.") : Results.Ok(new { session.Token, session.ExpiresAt, session.Email });
+    if (session is null) return Error(401, "Invalid email or password.");
+    return session.Role != "admin" ? Error(403, "Administrator access is required.") : Results.Ok(new { session.Token, session.ExpiresAt, session.Email });
 });
 
 app.MapPost("/api/launcher/auth", (Credentials body) =>
