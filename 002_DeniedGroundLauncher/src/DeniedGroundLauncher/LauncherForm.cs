@@ -69,7 +69,8 @@ public sealed class LauncherForm : Form
         account.Location = new Point(29, 159); account.ForeColor = orange; update.Controls.Add(account);
         version.Location = new Point(29, 195); version.ForeColor = pale; update.Controls.Add(version);
         primary.Location = new Point(29, 247); primary.BackColor = orange; primary.ForeColor = Color.Black; primary.FlatStyle = FlatStyle.Flat; primary.FlatAppearance.BorderSize = 0; primary.Font = new Font("Segoe UI", 10, FontStyle.Bold);
-        primary.Click += async (_, _) => await PrimaryAction();
+        // While the button reads PLAY DENIED GROUND, PlayClick alone handles the click.
+        primary.Click += async (_, _) => { if (primary.Text != "PLAY DENIED GROUND") await PrimaryAction(); };
         update.Controls.Add(primary);
         manage.Location = new Point(248, 247); manage.BackColor = panel; manage.ForeColor = pale; manage.FlatStyle = FlatStyle.Flat; manage.FlatAppearance.BorderColor = Color.FromArgb(75, 86, 89);
         manage.Click += (_, _) => OpenSettings();
@@ -94,7 +95,8 @@ public sealed class LauncherForm : Form
     {
         account.Text = string.IsNullOrWhiteSpace(state.Email) ? "NO AUTHORIZED ACCOUNT" : "SIGNED IN: " + state.Email.ToUpperInvariant();
         version.Text = string.IsNullOrWhiteSpace(state.InstalledVersion) ? "GAME NOT INSTALLED" : "INSTALLED VERSION: " + state.InstalledVersion;
-        primary.Text = string.IsNullOrWhiteSpace(state.Token) ? "SIGN IN" : "CHECK FOR UPDATE";
+        // Resetting the text also detaches PlayClick, so SIGN IN and CHECK FOR UPDATE never start the game.
+        primary.Text = string.IsNullOrWhiteSpace(state.Token) ? "SIGN IN" : "CHECK FOR UPDATE"; primary.Click -= PlayClick;
         // This only hides the button; OpenDeveloperArea checks the role again before it opens
         // anything.
         developer.Visible = string.Equals(state.Role, "admin", StringComparison.OrdinalIgnoreCase);
@@ -161,6 +163,8 @@ public sealed class LauncherForm : Form
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", state.Token);
         using var response = await http.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
+        // A token the server refuses (expired or revoked) is dropped with its session, so SIGN IN is offered again.
+        if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized) { state.Token = ""; state.Email = ""; state.Role = ""; state.TokenExpiresAt = ""; SaveState(); RefreshIdentity(); }
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException(ReadError(text));
         var release = JsonSerializer.Deserialize<ReleaseManifest>(text, JsonOptions()) ?? throw new InvalidOperationException("Release manifest was invalid.");
         state.LatestVersion = release.Version; SaveState(); RefreshIdentity();
@@ -248,9 +252,9 @@ public sealed class LauncherForm : Form
         // verified file.
         var part = target + ".part";
         long existing = File.Exists(part) ? new FileInfo(part).Length : 0;
-        // A partial file bigger than the expected size cannot be a valid prefix, so the download
-        // starts over.
-        if (existing > expected) { File.Delete(part); existing = 0; }
+        // A partial file bigger than the expected size cannot be a valid prefix, and one of exactly
+        // that size leaves no range to ask for, so the download starts over.
+        if (existing >= expected) { File.Delete(part); existing = 0; }
         using var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl + "/api/launcher/download/" + Uri.EscapeDataString(releaseId) + "/" + string.Join("/", releasePath.Split('/').Select(Uri.EscapeDataString)));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", state.Token);
         // Asks only for the bytes after the existing partial data, for example "bytes=5000-" when
@@ -303,7 +307,7 @@ public sealed class LauncherForm : Form
     private void OpenDeveloperArea()
     {
         if (!string.Equals(state.Role, "admin", StringComparison.OrdinalIgnoreCase)) return;
-        using var dialog = new DeveloperDialog();
+        using var dialog = new DeveloperDialog(BaseUrl, state.Email);
         dialog.ShowDialog(this);
     }
 }
