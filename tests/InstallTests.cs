@@ -105,11 +105,19 @@ public class InstallTests(ReleaseServerFixture server)
         string folder = server.NewFolder("launcher"), install = Path.Combine(folder, "game");
         var form = Open(folder, "play", install);
         Ui.Wait(Ui.Call(form, "Install", Manifest("play")));
-        Ui.Call(form, "PlayClick", null, EventArgs.Empty);
+        // A click on PLAY DENIED GROUND only plays: no update check offers the newer release.
+        PublishGame("play", "1.1", 17);
+        bool asked = false;
+        Ui.WhenShown("Denied Ground update", box => { asked = true; Ui.Click(box, "No"); });
+        Ui.Call(Ui.Field<Button>(form, "primary"), "OnClick", EventArgs.Empty);
         Assert.Equal("Denied Ground launched.", Ui.Status(form));
         string played = Path.Combine(install, "played.txt");
         Ui.Until(() => File.Exists(played) && File.ReadAllText(played).Length > 0);
         Assert.Equal(install, File.ReadAllText(played));
+        var end = DateTime.UtcNow.AddSeconds(2);
+        Ui.Until(() => asked || DateTime.UtcNow > end);
+        Assert.False(asked);
+        Assert.Equal("PLAY DENIED GROUND", Ui.Field<Button>(form, "primary").Text);
 
         File.Delete(Path.Combine(install, "Game.exe"));
         Ui.Call(form, "PlayClick", null, EventArgs.Empty);

@@ -1,4 +1,6 @@
+using System.Net;
 using System.Runtime.InteropServices;
+using System.Text;
 using DeniedGroundLauncher;
 using static ReleaseServerFixture;
 
@@ -82,6 +84,14 @@ public class LauncherTests(ReleaseServerFixture server)
         Ui.Wait(Ui.Call(form, "PrimaryAction"));
         Assert.True(asked);
         Assert.Equal(("1.0", ""), (Ui.Saved(folder).LatestVersion, Ui.Saved(folder).InstalledVersion));
+
+        // A token the server refuses is dropped, so SIGN IN is offered again.
+        string revokedFolder = server.NewFolder("check");
+        var revoked = SignedIn("check"); revoked.Token = "revoked";
+        var stale = Ui.Open(revokedFolder, revoked);
+        Ui.Wait(Ui.Call(stale, "PrimaryAction"));
+        Assert.Equal("ERROR: Sign in is required.", Ui.Status(stale));
+        Assert.Equal(("", "", "SIGN IN"), (Ui.Saved(revokedFolder).Token, Ui.Saved(revokedFolder).Email, Ui.Field<Button>(stale, "primary").Text));
     });
 
     [Fact]
@@ -106,31 +116,58 @@ public class LauncherTests(ReleaseServerFixture server)
     [DllImport("libc")] private static extern int dup(int fd);
     [DllImport("libc")] private static extern int dup2(int fd, int target);
     [DllImport("libc")] private static extern int open(string path, int flags, int mode);
+    [DllImport("libc")] private static extern int close(int fd);
+    [DllImport("libc")] private static extern int posix_openpt(int flags);
+    [DllImport("libc")] private static extern int grantpt(int fd);
+    [DllImport("libc")] private static extern int unlockpt(int fd);
+    [DllImport("libc")] private static extern IntPtr ptsname(int fd);
+    [DllImport("libc")] private static extern nint read(int fd, byte[] buffer, nint count);
+    [DllImport("libc")] private static extern nint write(int fd, byte[] buffer, nint count);
 
     [Fact]
-    public void TheDeveloperAreaIsForAdminsAndOpensTheBundledPublisher() => Ui.Run(() =>
+    public void TheDeveloperAreaIsForAdminsAndPublishesThroughTheBundledPublisher() => Ui.Run(() =>
     {
         string folder = server.NewFolder("developer");
         var player = Ui.Open(folder, new LauncherState { Role = "player" });
         player.Show(); Application.DoEvents();
         Assert.False(Ui.Field<Button>(player, "developer").Visible);
         player.Close();
-        var admin = Ui.Open(folder, new LauncherState { Role = "admin" });
+        var admin = Ui.Open(folder, new LauncherState { ServerUrl = server.Url, Email = Admin, Role = "admin" });
         admin.Show(); Application.DoEvents();
         Assert.True(Ui.Field<Button>(admin, "developer").Visible);
 
-        // The publisher inherits this process's stderr, so it is pointed at a file while it starts.
-        string usage = Path.Combine(folder, "publisher.txt");
+        string build = Directory.CreateDirectory(Path.Combine(folder, "My Build")).FullName;
+        File.WriteAllText(Path.Combine(build, "Game.exe"), "game");
+        // The publisher asks for the password on the terminal it inherits, so this process's
+        // standard streams point at a pseudo-terminal while it starts.
+        const int ReadWriteNoControllingTerminal = 0x102;
+        int master = posix_openpt(ReadWriteNoControllingTerminal);
+        Assert.Equal((0, 0), (grantpt(master), unlockpt(master)));
+        int terminal = open(Marshal.PtrToStringAnsi(ptsname(master))!, ReadWriteNoControllingTerminal, 0);
         Ui.WhenShown("Denied Ground — Developer Area", dialog =>
         {
             Assert.Contains(dialog.Controls.Cast<Control>(), c => c.Text == "Build Publisher installed and ready.");
-            int saved = dup(2);
-            dup2(open(usage, 0x241, 420), 2);
-            try { Ui.Click(dialog, "OPEN BUILD PUBLISHER"); } finally { dup2(saved, 2); }
+            var boxes = Ui.Controls(dialog).OfType<TextBox>().ToArray();
+            (boxes[0].Text, boxes[1].Text, boxes[2].Text) = (build, "2.0", "Game.exe");
+            int[] saved = { dup(0), dup(1), dup(2) };
+            for (int fd = 0; fd < 3; fd++) dup2(terminal, fd);
+            try { Ui.Click(dialog, "OPEN BUILD PUBLISHER"); }
+            finally { for (int fd = 0; fd < 3; fd++) { dup2(saved[fd], fd); close(saved[fd]); } close(terminal); }
             dialog.Close();
         });
         Ui.Call(admin, "OpenDeveloperArea");
-        Ui.Until(() => File.ReadAllText(usage).Contains("Usage: DeniedGroundPublisher <server-url>"));
+        var output = new StringBuilder();
+        var reader = Task.Run(() => { var buffer = new byte[256]; nint count; while ((count = read(master, buffer, buffer.Length)) > 0) lock (output) output.Append(Encoding.UTF8.GetString(buffer, 0, (int)count)); });
+        string Output() { lock (output) return output.ToString(); }
+        Ui.Until(() => Output().Contains("password: "));
+        byte[] typed = Encoding.ASCII.GetBytes(AdminPassword + "\r");
+        write(master, typed, typed.Length);
+        // Reading ends once the publisher has exited and the terminal is closed on its side.
+        Ui.Until(() => reader.IsCompleted);
+        close(master);
+        Assert.Contains("Published 2.0 to stable.", Output());
+        Assert.Equal(HttpStatusCode.OK, server.Manifest("stable").Status);
+        Assert.Equal("2.0", server.Manifest("stable").Body.GetProperty("version").GetString());
 
         File.Move(PublisherExe, PublisherExe + ".moved");
         try
