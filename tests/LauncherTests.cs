@@ -166,8 +166,9 @@ public class LauncherTests(ReleaseServerFixture server)
         Ui.Until(() => reader.IsCompleted);
         close(master);
         Assert.Contains("Published 2.0 to stable.", Output());
-        Assert.Equal(HttpStatusCode.OK, server.Manifest("stable").Status);
-        Assert.Equal("2.0", server.Manifest("stable").Body.GetProperty("version").GetString());
+        var (status, manifest) = server.Manifest("stable");
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal("2.0", manifest.GetProperty("version").GetString());
 
         File.Move(PublisherExe, PublisherExe + ".moved");
         try
