@@ -26,7 +26,7 @@ public sealed class LauncherForm : Form
     private readonly Button developer = new() { Text = "DEVELOPER", Width = 160, Height = 44, Visible = false };
     private readonly Label account = new() { AutoSize = true, Font = new Font("Segoe UI", 10, FontStyle.Bold) };
     private readonly Label version = new() { AutoSize = true, Font = new Font("Segoe UI", 12, FontStyle.Bold) };
-    private readonly ProgressBar progress = new() { Width = 540, Height = 12, Style = ProgressBarStyle.Continuous };
+    private readonly ProgressBar progress = new() { Height = 12, Style = ProgressBarStyle.Continuous };
     private readonly Color ink = Color.FromArgb(16, 19, 21);
     private readonly Color panel = Color.FromArgb(27, 32, 35);
     private readonly Color orange = Color.FromArgb(235, 152, 49);
@@ -62,7 +62,6 @@ public sealed class LauncherForm : Form
         dashboard.Controls.Add(new Label { Text = "DENIED\nGROUND", ForeColor = Color.FromArgb(28, 35, 37), AutoSize = true, Font = new Font("Impact", 108), Location = new Point(60, 72) });
 
         var update = new Panel { BackColor = Color.FromArgb(26, 31, 33), Size = new Size(510, 395), Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(0, 42), Padding = new Padding(27) };
-        update.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         update.Controls.Add(new Label { Text = "LATEST UPDATE", ForeColor = Color.FromArgb(188, 198, 190), AutoSize = true, Font = new Font("Segoe UI", 11), Location = new Point(27, 26) });
         update.Controls.Add(new Label { Text = "DENIED GROUND", ForeColor = pale, AutoSize = true, Font = new Font("Impact", 35), Location = new Point(26, 57) });
         update.Controls.Add(new Label { Text = "Secure access, verified downloads, and mod.io support.", ForeColor = Color.FromArgb(200, 207, 202), AutoSize = true, Font = new Font("Segoe UI", 11), Location = new Point(28, 117) });
