@@ -97,15 +97,13 @@ internal class Program {
             string path = Path.Combine(folder, file.Path.Replace('/', Path.DirectorySeparatorChar));
             using FileStream stream = File.OpenRead(path);
 
-            var content = new StreamContent(stream);
-
             // Each segment is escaped on its own so the '/' separators stay literal in the URL
             // while spaces and other reserved characters inside names are encoded.
             string escaped = string.Join("/", file.Path.Split('/').Select(Uri.EscapeDataString));
 
             using var upload = new HttpRequestMessage(HttpMethod.Put,
                 server + "/api/publisher/releases/" + Uri.EscapeDataString(draft.ReleaseId) + "/files/" + escaped) {
-                Content = content
+                Content = new StreamContent(stream)
             };
             upload.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             upload.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.Token);
