@@ -1,8 +1,3 @@
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace DeniedGroundLauncher;
 
 /// <summary>

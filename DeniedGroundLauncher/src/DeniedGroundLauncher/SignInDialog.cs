@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-
 namespace DeniedGroundLauncher;
 
 public sealed class SignInDialog : Form
